@@ -177,7 +177,7 @@ namespace Google.Play.Games.Service.Recorder.Impl
 
         private void Enqueue(
             QueuedCallType callType,
-            BattlestarEventCode eventCodeArgument = BattlestarEventCode.Invalid,
+            BattlestarEventCode eventCode = BattlestarEventCode.Invalid,
             RecordDetails? recordDetailsArgument = null,
             long longArgument = 0)
         {
@@ -191,7 +191,7 @@ namespace Google.Play.Games.Service.Recorder.Impl
             {
                 StartOfCallTimer = _asyncTimer.StartTimer(),
                 CallType = callType,
-                EventCodeArgument = eventCodeArgument,
+                EventCodeArgument = eventCode,
                 RecordDetailsArgument = recordDetailsArgument,
                 LongArgument = longArgument
             };
