@@ -41,7 +41,7 @@ public class Scope
     private readonly TaskCompletionSource _invalidated =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    private State _state = State.New;
+    private volatile State _state = State.New;
     private IScopeInvalidationReason? _invalidationReason;
 
     public Scope() : this(null)
