@@ -112,7 +112,12 @@ public sealed class RecorderModule : Module<TopLevelScope>, IRecorderModule
     public void SetGlobalRecorderAccountPreference(IAccountController? account)
     {
         string email = (account?.Email).RequireNotEmpty();
-        _accountLoggers.TryGetValue(email, out AccountRecorderLogger? accountLogger);
+        AccountRecorderLogger? accountLogger;
+        using (Lock.On(_mutex))
+        {
+            _accountLoggers.TryGetValue(email, out accountLogger);
+        }
+
         _globalLogger.StartDispatchingCallsTo(accountLogger);
     }
 
