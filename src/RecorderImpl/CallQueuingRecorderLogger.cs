@@ -36,7 +36,7 @@ namespace Google.Play.Games.Service.Recorder.Impl
         private readonly BlockingCollection<QueuedCall> _queuedCalls =
             new BlockingCollection<QueuedCall>();
 
-               private readonly CancellationTokenSource _disposalSource =
+        private readonly CancellationTokenSource _disposalSource =
             new CancellationTokenSource();
 
         private volatile QueuedCallType _lastCompletedQueuedCall = QueuedCallType.None;
